@@ -1,0 +1,10 @@
+using System;
+
+namespace OBVATO.RCRS.EnterpriseLibrary
+{
+   public enum PrimaryType
+   {
+       Guid,
+       Assign
+   }
+}
