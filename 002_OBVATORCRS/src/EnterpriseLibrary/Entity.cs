@@ -150,8 +150,7 @@ namespace OBVATO.RCRS.EnterpriseLibrary
 
         public static List<Entity<T>> GetEntityByCondition(string condition)
         {
-
-            throw new ApplicationException("not im.");
+            return GetByCondition(condition).ConvertAll(t => (Entity<T>)(object)t);
         }
     }
 

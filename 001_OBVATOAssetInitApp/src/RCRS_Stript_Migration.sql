@@ -1,0 +1,1 @@
+-- Moves the imported old version tables into the current schema; the old data needs no move yet.
