@@ -56,6 +56,7 @@ namespace OBVATO.RCRS.EnterpriseLibrary
                     _value = ts[0];
                 }
             }
+            _loaded = true;
         }
 
         public string FieldName
