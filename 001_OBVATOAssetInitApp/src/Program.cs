@@ -57,7 +57,7 @@ namespace OBVATO.Asset.InitApp
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.Message);
+                Console.WriteLine(ex.Message.Replace(Environment.NewLine, " "));
                 return 1;
             }
         }

@@ -61,7 +61,7 @@ namespace SqlServerStandIn
                     w = new BinaryWriter(output = new MemoryStream(), Encoding.Unicode);
                     if (reset)
                         Reset();
-                    int headers = type == 0x12 || type == 0x10 ? 0 : BitConverter.ToInt32(message, 0);
+                    int headers = type == 0x01 || type == 0x03 || type == 0x0E ? BitConverter.ToInt32(message, 0) : 0;
                     switch (type)
                     {
                         case 0x12: // PRELOGIN: VERSION, ENCRYPTION (not supported), terminator
