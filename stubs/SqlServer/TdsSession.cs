@@ -369,9 +369,9 @@ namespace SqlServerStandIn
             Match match = Regex.Match(sql, @"^\s*create\s+database\s+" + Name, options);
             if (match.Success)
             {
-                string file = server.DatabaseFile(match.Groups[1].Value.Replace("]]", "]"));
+                string name = match.Groups[1].Value.Replace("]]", "]"), file = server.DatabaseFile(name);
                 if (File.Exists(file))
-                    throw new SqlError(1801, string.Format("Database '{0}' already exists. Choose a different database name.", match.Groups[1].Value.Replace("]]", "]")));
+                    throw new SqlError(1801, string.Format("Database '{0}' already exists. Choose a different database name.", name));
                 File.Create(file).Dispose();
                 Done(0, 0);
                 return null;
