@@ -32,6 +32,9 @@ namespace Backend.Tests
         [Property]
         public string OwnerCode { get; set; }
 
+        [Property]
+        public DateTime? Due { get; set; }
+
         public Owner Owner
         {
             get { return owner.Value; }
@@ -76,7 +79,7 @@ namespace Backend.Tests
                 conn.Open();
                 new SqlCommand(string.Format("Create Database [{0}]", database), conn).ExecuteNonQuery();
                 conn.ChangeDatabase(database);
-                new SqlCommand("Create Table T_Item(Id uniqueidentifier not null primary key, Name nvarchar(50), Score int not null, OwnerCode nvarchar(10));"
+                new SqlCommand("Create Table T_Item(Id uniqueidentifier not null primary key, Name nvarchar(50), Score int not null, OwnerCode nvarchar(10), Due datetime);"
                     + "Create Table T_Owner(Code nvarchar(10) not null primary key, Name nvarchar(50))", conn).ExecuteNonQuery();
             }
             Config.ConnectionString = server + database;
@@ -97,7 +100,7 @@ namespace Backend.Tests
         [Fact]
         public void SaveInsertsLoadsUpdatesTheChangedColumnAndDeletes()
         {
-            Item item = new Item { Name = "a", Score = 1 };
+            Item item = new Item { Name = "a", Score = 1, Due = new DateTime(2026, 12, 13, 10, 20, 30, 500) };
             Assert.True(item.IsNew);
             object id = item.Save();
             Assert.NotEqual(Guid.Empty, id);
@@ -108,6 +111,7 @@ namespace Backend.Tests
             Item loaded = Item.GetById(id);
             Assert.False(loaded.IsNew);
             Assert.Equal("a", loaded.Name);
+            Assert.Equal(item.Due, loaded.Due);
             loaded.Name = "not tracked";
             loaded.SetValue("Score", 5);
             loaded.Save();

@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 
 namespace OBVATO.Asset.InitApp
 {
@@ -79,12 +80,12 @@ namespace OBVATO.Asset.InitApp
             // testing the connection or creating it.
             if (this.Type == ConnectionType.SQL)
             {
-                return string.Format("Data Source={0};Initial Catalog={1};Persist Security Info=True;User ID={2};Password={3}",
-                    this.Server, "master", this.Uid, this.Password);
+                return new SqlConnectionStringBuilder { DataSource = this.Server, InitialCatalog = "master", PersistSecurityInfo = true,
+                    UserID = this.Uid, Password = this.Password }.ConnectionString;
             }
            // Any type other than SQL falls through to Windows integrated security, and Uid and
            // Password are ignored.
-           return string.Format("Data Source={0};Initial Catalog={1};Integrated Security=True", this.Server,"master");
+           return new SqlConnectionStringBuilder { DataSource = this.Server, InitialCatalog = "master", IntegratedSecurity = true }.ConnectionString;
         }
 
         /// <summary>
@@ -97,12 +98,12 @@ namespace OBVATO.Asset.InitApp
             // only works after that database exists.
             if (this.Type == ConnectionType.SQL)
             {
-                return string.Format("Data Source={0};Initial Catalog={1};Persist Security Info=True;User ID={2};Password={3}",
-                    this.Server, this.Database, this.Uid, this.Password);
+                return new SqlConnectionStringBuilder { DataSource = this.Server, InitialCatalog = this.Database, PersistSecurityInfo = true,
+                    UserID = this.Uid, Password = this.Password }.ConnectionString;
             }
             else
             {
-                return string.Format("Data Source={0};Initial Catalog={1};Integrated Security=True", this.Server, this.Database);
+                return new SqlConnectionStringBuilder { DataSource = this.Server, InitialCatalog = this.Database, IntegratedSecurity = true }.ConnectionString;
             }
         }
 

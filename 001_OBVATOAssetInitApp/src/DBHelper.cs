@@ -364,24 +364,24 @@ namespace OBVATO.Asset.InitApp
         }
 
         /// <summary>
-        /// Splits the file into batches at lines starting with GO and runs each batch on its own,
+        /// Splits the file into batches at lines of GO alone and runs each batch on its own,
         /// because GO is a tool separator that SQL Server rejects inside a command.
         /// </summary>
         private static void ExecuteScript(SqlCommand comm, string scriptFileName)
         {
-            System.IO.StreamReader sr = new System.IO.StreamReader(scriptFileName,System.Text.Encoding.Default);
+            using System.IO.StreamReader sr = new System.IO.StreamReader(scriptFileName,System.Text.Encoding.Default);
             string line = sr.ReadLine();
             string sql = "";
             while (line != null)
             {
-                // Any line beginning with GO in any case counts as a separator, not only a bare
-                // GO.
-                if (line.ToUpper().StartsWith("GO"))
+                // A line of GO alone, in any case, is a separator.
+                if (line.Trim().ToUpper() == "GO")
                 {
                     try
                     {
                         comm.CommandText = sql;
-                        comm.ExecuteNonQuery();
+                        if (sql.Length > 0)
+                            comm.ExecuteNonQuery();
                     }
                     catch (System.Exception ex)
                     {

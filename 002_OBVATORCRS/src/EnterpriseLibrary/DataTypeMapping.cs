@@ -16,6 +16,7 @@ namespace OBVATO.RCRS.EnterpriseLibrary
         /// <returns></returns>
         public static SqlDbType GetSqlDbType(Type dataType)
         {
+            dataType = Nullable.GetUnderlyingType(dataType) ?? dataType;
             if (dataType.IsEnum)
                 return SqlDbType.SmallInt;
             
@@ -29,12 +30,18 @@ namespace OBVATO.RCRS.EnterpriseLibrary
                     return SqlDbType.SmallInt;
                 case "System.Int32":
                     return SqlDbType.Int;
+                case "System.Int64":
+                    return SqlDbType.BigInt;
                 case "System.Decimal":
                     return SqlDbType.Decimal;
                 case "System.DateTime":
                     return SqlDbType.DateTime;
                 case "System.Boolean":
                     return SqlDbType.Bit;
+                case "System.Double":
+                    return SqlDbType.Float;
+                case "System.Byte[]":
+                    return SqlDbType.VarBinary;
                 default:
                     return SqlDbType.Text;
             }

@@ -78,7 +78,7 @@ namespace OBVATO.RCRS.EnterpriseLibrary
 
         public bool Contains(KeyValuePair<keyType, valueType> item)
         {
-            return _modifies.ContainsKey(item.Key);
+            return ((ICollection<KeyValuePair<keyType, valueType>>)_modifies).Contains(item);
         }
 
         public void CopyTo(KeyValuePair<keyType, valueType>[] array, int arrayIndex)

@@ -58,7 +58,7 @@ namespace OBVATO.RCRS.Logging
             lock (this)
             {
                 FileInfo fileInfo = GetFileInfo();
-                StreamWriter sw = new StreamWriter(fileInfo.Open(FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
+                using StreamWriter sw = new StreamWriter(fileInfo.Open(FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
                 sw.WriteLine(string.Format("{0};    {1};    {2};", type, datetime.ToString("yyyy-MM-dd HH:mm:ss"), message));
                 sw.Flush();
                 sw.Close();
@@ -98,7 +98,7 @@ namespace OBVATO.RCRS.Logging
             string path = Path.Combine(LogPath, fileInfo.Name);
             try
             {
-                FileStream fileStream = File.Create(path);
+                using FileStream fileStream = File.Create(path);
                 StreamWriter sw = new StreamWriter(fileStream);
                 sw.WriteLine("Log Type;    Date Time;   Content;");
                 sw.Close();
