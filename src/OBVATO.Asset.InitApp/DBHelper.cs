@@ -56,7 +56,7 @@ namespace OBVATO.Asset.InitApp
                     // transaction back.
                     throw new System.ApplicationException("The user has exits!");
                 }
-                ExccuteScript(comm, userName);
+                InsertUserAndPermissions(comm, userName);
                 trans.Commit();
                 conn.Close();
             }
@@ -78,7 +78,7 @@ namespace OBVATO.Asset.InitApp
         /// The command passed in must already carry the open connection and transaction, so every
         /// statement here joins the caller's transaction.
         /// </summary>
-        private static void ExccuteScript(SqlCommand comm,string userName)
+        private static void InsertUserAndPermissions(SqlCommand comm,string userName)
         {
            // The new user's id is also written as CreateBy and UpdateBy, so the first user records
            // itself as its own creator.
@@ -175,7 +175,7 @@ namespace OBVATO.Asset.InitApp
 
                 // Tables are created before procedures and views, which refer to them.
                 ExecuteTableScript(comm);
-                ExecuteStoreProduce(comm);
+                ExecuteStoredProcedureScript(comm);
                 ExecuteViewScript(comm);
                 conn.Close();
             }
@@ -255,7 +255,7 @@ namespace OBVATO.Asset.InitApp
         /// Any failure, such as a missing T_User table or an unreachable server, is swallowed and
         /// reported as false.
         /// </summary>
-        internal static bool ExitsCurrentUser(string connection)
+        internal static bool ExistsCurrentUser(string connection)
         {
             SqlCommand comm = new SqlCommand();
             comm.Connection = new SqlConnection(connection);
@@ -289,7 +289,7 @@ namespace OBVATO.Asset.InitApp
         /// Failures are swallowed and reported as false, so an unreachable server reads the same as
         /// a missing database.
         /// </summary>
-        internal static bool ExitsDatabase(string connection,string database)
+        internal static bool ExistsDatabase(string connection,string database)
         {
             SqlCommand comm = new SqlCommand();
             comm.Connection = new SqlConnection(connection);
@@ -342,7 +342,7 @@ namespace OBVATO.Asset.InitApp
             ExecuteScript(comm, scriptFileName);
         }
 
-        private static void ExecuteStoreProduce(SqlCommand comm)
+        private static void ExecuteStoredProcedureScript(SqlCommand comm)
         {
             string scriptFileName = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Asset_StoreProdure.sql");
             if (!File.Exists(scriptFileName))

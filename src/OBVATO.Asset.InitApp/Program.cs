@@ -68,7 +68,7 @@ namespace OBVATO.Asset.InitApp
         private static void Setup(ConnectionProperties properties)
         {
             string master = properties.GetMasterConnectionString();
-            if (DBHelper.ExitsDatabase(master, properties.Database))
+            if (DBHelper.ExistsDatabase(master, properties.Database))
             {
                 try
                 {
@@ -87,7 +87,7 @@ namespace OBVATO.Asset.InitApp
             {
                 DBHelper.CreateDatabase(master, properties.Database);
             }
-            if (!DBHelper.ExitsCurrentUser(properties.GetConnectionString()))
+            if (!DBHelper.ExistsCurrentUser(properties.GetConnectionString()))
             {
                 DBHelper.AddUser(properties.GetConnectionString(), Environment.UserName);
             }
