@@ -237,18 +237,8 @@ namespace OBVATO.Asset.InitApp
         /// </summary>
         internal static bool ExistsTColour(SqlCommand comm)
         {
-            bool flag = false;
-            comm.CommandText = string.Format("Select count(*) from sysobjects where Name='T_Colour' and type ='U'");
-            if ((int)comm.ExecuteScalar() > 0)
-            {
-                flag = true;
-            }
-            else
-            {
-                flag = false;
-            }
-
-            return flag;
+            comm.CommandText = "Select count(*) from sysobjects where Name='T_Colour' and type ='U'";
+            return (int)comm.ExecuteScalar() > 0;
         }
 
         /// <summary>
@@ -515,7 +505,7 @@ namespace OBVATO.Asset.InitApp
                     strBui.Append(");");
                 }
             }
-            LogFactory.GetDefaultLog().WriteLog(string.Format("{0}", strBui.ToString()));
+            LogFactory.GetDefaultLog().WriteLog(strBui.ToString());
             comm.CommandText = strBui.ToString();
             comm.ExecuteNonQuery();
             bool flag = false;

@@ -24,8 +24,7 @@ namespace OBVATO.RCRS.EnterpriseLibrary
         /// <returns></returns>
         public SqlConnection GetConnection()
         {
-            SqlConnection conn = new SqlConnection(Config.ConnectionString);
-            return conn;
+            return new SqlConnection(Config.ConnectionString);
         }
 
         /// <summary>

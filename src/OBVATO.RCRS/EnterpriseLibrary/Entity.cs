@@ -63,7 +63,7 @@ namespace OBVATO.RCRS.EnterpriseLibrary
         /// </summary>
         public virtual void Delete()
         {
-            SqlCommand sqlCmd = SQLBuilder.Instance.BuildDeleteCommand<T>((IEntity)this);
+            SqlCommand sqlCmd = SQLBuilder.Instance.BuildDeleteCommand<T>(this);
             ExecuteNonQuery(sqlCmd);
         }
 

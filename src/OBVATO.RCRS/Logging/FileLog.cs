@@ -50,9 +50,9 @@ namespace OBVATO.RCRS.Logging
 
         public void WriteLog(string message, LogType type, DateTime datetime)
         {
-            LogLevelType logType = (LogLevelType)((int)type);
+            LogLevelType logType = (LogLevelType)type;
             
-            if (((int)((LogLevelType?)logType & LogLevel)) == 0)
+            if ((int)(logType & LogLevel) == 0)
                 return;
 
             lock (this)
@@ -80,13 +80,13 @@ namespace OBVATO.RCRS.Logging
                 {
                     for (int i = 1; i < 10000; i++)
                     {
-                        bakFileName = Path.Combine(LogPath, string.Format("log_data_{0}_{1}.txt", fileInfo.CreationTime.ToString("MMdd"), i.ToString()));
+                        bakFileName = Path.Combine(LogPath, string.Format("log_data_{0}_{1}.txt", fileInfo.CreationTime.ToString("MMdd"), i));
                         if (!File.Exists(bakFileName))
                             break;
                     }
                 }
                 fileInfo.MoveTo(bakFileName);
-                fileInfo = new FileInfo(Path.Combine(LogPath, string.Format("log_data.txt")));
+                fileInfo = new FileInfo(Path.Combine(LogPath, "log_data.txt"));
                 CreateLogFile(fileInfo);
             }
             return fileInfo;
